@@ -18,7 +18,7 @@ namespace jalreRel.InterfaceImpl
   /// </summary>
   internal class LicenseManager : ILicenseManager
   {
-    private const string LicenseFileName = "ObInfDok.infra";
+    internal const string LicenseFileName = "ObInfDok.infra";
     private const string XmlSignaturePublicKey = "<RSAKeyValue><Modulus>kOAEegEtXP6HYaX0sAUSrOQ/DMx/SUF8jRHco6NqljAMcJsLZTrwVkLMSPs9om9OBZtPJ4BHL6rACjXVE37WT9F0D5l0MEvG2eeBlBC9mLoFRhY8J/HXjQriV8hbyhG3JrIWgdN1+jzSUalNNEpI12B8FaidjUb1MYK63fp2Ugk=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
     private IExceptionLogger logger;
