@@ -13,6 +13,9 @@ using Krs.Presentation.Module.ErrorPres;
 using Krs.Presentation.Module.PreviewPres;
 using Xunit;
 
+// Mono's Windows Forms sets itself up once per process, and not safely from two threads at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace jalreRel.Tests
 {
   public class StatementTests : IDisposable
