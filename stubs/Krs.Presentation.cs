@@ -116,7 +116,7 @@ namespace Krs.Presentation.Module.PreviewPres
 
   public class FinancialStatementPreviewView : Form, IFinancialStatementPreviewView
   {
-    internal TextBox content = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both };
+    internal TextBox content = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both, TabStop = false };
     internal Label notice = new Label { Dock = DockStyle.Top, ForeColor = Color.Red };
     internal ListBox signatures = new ListBox { Dock = DockStyle.Bottom };
     internal Button sign = new Button { Dock = DockStyle.Bottom, Text = "Podpisz" };
