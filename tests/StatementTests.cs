@@ -78,6 +78,8 @@ namespace jalreRel.Tests
       statement.SignedXmlFile = new jalreRel.InterfaceImpl.DigitalSignatureProvider(new Krs.Model.DigitalSignatureProvider(new ExceptionLogger()))
         .SignDocumentsXades(new List<XmlDocument> { statement.XmlFile }, certificate, null, null)[0];
       repository.AddFinancialStatementSignature(statement, null);
+      // Right after the add nothing is cached: the update reads the saved file and writes it again.
+      repository.UpdateFinancialStatementSignature(new FinancialStatementSignature());
 
       statement = repository.GetFinancialStatementById(0);
       Assert.Equal(Folder.RoboczyZPodpisem, statement.Folder);
