@@ -183,7 +183,7 @@ namespace jalreRel.InterfaceImpl
 
     public void UpdateFinancialStatementSignature(FinancialStatementSignature signature)
     {
-      UpdateFinancialStatement(statement ?? GetFinancialStatementById(0));
+      UpdateFinancialStatement(GetFinancialStatementById(0));
     }
 
     public void DeleteFinancialStatementSignature(int signatureId)
