@@ -55,7 +55,7 @@ namespace jalreRel.InterfaceImpl
     public Form GetViewWindow()
     {
       PrepareView();
-      return (Form)(object)view;
+      return (Form)view;
     }
   }
 }
